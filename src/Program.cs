@@ -135,10 +135,10 @@ namespace cmdADValidar
 
             }
 
-            string parentDir = @Path.GetDirectoryName((Assembly.GetExecutingAssembly().CodeBase));
-            // CodeBase is a "file:" URI. After GetDirectoryName, Substring(6) strips the "file:\"
-            // prefix to leave a local path.
-            string checkPath = (parentDir + Path.DirectorySeparatorChar + "checkAD.txt").Substring(6);
+            string parentDir = @Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            // CodeBase is a "file:" URI. Its LocalPath is the exe's own path, so checkAD.txt
+            // lands beside the exe whatever the working folder.
+            string checkPath = parentDir + Path.DirectorySeparatorChar + "checkAD.txt";
             // The old result is removed first, so a crash before a new file is written leaves no
             // stale answer.
             if (File.Exists(checkPath))
