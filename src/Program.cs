@@ -102,11 +102,10 @@ namespace cmdADValidar
             }
             catch (Exception ex)
             {
-                string err = ex.ToString();
                 Console.WriteLine("No se pudo autenticar el usuario por: " + ex.Message);
                 // The match is on the text of the whole exception, including inner exceptions. Any
                 // other failure is reported as "2".
-                if (err.Contains("0x8007052E"))        //logon failure: unknown user name or bad password.
+                if (ex.ToString().Contains("0x8007052E"))        //logon failure: unknown user name or bad password.
                 {
                     result = "0";
                 }
@@ -137,7 +136,7 @@ namespace cmdADValidar
 
             }
 
-            string parentDir = @Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            string parentDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             // CodeBase is a "file:" URI. Its LocalPath is the exe's own path, so checkAD.txt
             // lands beside the exe whatever the working folder.
             string checkPath = parentDir + Path.DirectorySeparatorChar + "checkAD.txt";
@@ -155,7 +154,7 @@ namespace cmdADValidar
                 Console.WriteLine("¡Usuario validado!");
 
                 // Create a file to the parent directory named checkAD.txt ,  write the message, close it.                
-                using (FileStream fs = File.Create(@checkPath))
+                using (FileStream fs = File.Create(checkPath))
                 {
                     // UTF8Encoding(true) emits a BOM only through GetPreamble. GetBytes writes
                     // none, so the file starts with "1".
@@ -168,7 +167,7 @@ namespace cmdADValidar
             {
                 Console.WriteLine("Usuario o contraseña no válida");
 
-                using (FileStream fs = File.Create(@checkPath))
+                using (FileStream fs = File.Create(checkPath))
                 {
                     byte[] errorMessage = new UTF8Encoding(true).GetBytes(resMsg);
                     fs.Write(errorMessage, 0, errorMessage.Length);
