@@ -11,9 +11,9 @@ namespace cmdADValidar
     {
         static string obtenGrupoUsuario(SearchResult result)
         {
-            string properties;
-            Int32 index;
-            Int32 index2;
+            string dnGrupo;
+            Int32 posIgual;
+            Int32 posComa;
             StringBuilder nombreGruposSb = new StringBuilder();
 
             try
@@ -23,21 +23,21 @@ namespace cmdADValidar
                 Int32 totalGrupos = result.Properties["memberOf"].Count;
                 for (Int32 i = 0; i < totalGrupos; i++)
                 {
-                    properties = (string)result.Properties["memberOf"][i];
+                    dnGrupo = (string)result.Properties["memberOf"][i];
                     // The group name is taken between the first '=' and first unescaped ',' of each
                     // memberOf DN, so "CN=Ventas,OU=X,DC=y" gives "Ventas". Both searches start at
                     // index 1, skipping the first character.
-                    index = properties.IndexOf("=", 1);
-                    index2 = properties.IndexOf(",", 1);
-                    while (index2 > 0 && properties[index2 - 1] == '\\')
-                        index2 = properties.IndexOf(",", index2 + 1);
+                    posIgual = dnGrupo.IndexOf("=", 1);
+                    posComa = dnGrupo.IndexOf(",", 1);
+                    while (posComa > 0 && dnGrupo[posComa - 1] == '\\')
+                        posComa = dnGrupo.IndexOf(",", posComa + 1);
                     // Only a missing '=' gives null, which the caller turns into "2". A missing
                     // ',' is not checked here and makes Substring throw, which ends up in the
                     // catch below.
-                    if (-1 == index)
+                    if (-1 == posIgual)
                         return null;
-                    nombreGruposSb.Append(properties.Substring((index + 1),
-                                         (index2 - index) - 1).Replace("\\,", ","));
+                    nombreGruposSb.Append(dnGrupo.Substring(posIgual + 1,
+                                         posComa - posIgual - 1).Replace("\\,", ","));
                     // Every group name is followed by '|', so the result always ends with one when
                     // it is not empty.
                     nombreGruposSb.Append("|");
