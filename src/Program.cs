@@ -158,8 +158,8 @@ namespace cmdADValidar
                 {
                     // UTF8Encoding(true) emits a BOM only through GetPreamble. GetBytes writes
                     // none, so the file starts with "1".
-                    byte[] title = new UTF8Encoding(true).GetBytes(("1" + resMsg));
-                    fs.Write(title, 0, title.Length);
+                    byte[] contenido = new UTF8Encoding(true).GetBytes("1" + resMsg);
+                    fs.Write(contenido, 0, contenido.Length);
                 }
                 return 1;
             }
